@@ -42,7 +42,7 @@ namespace Quanotra.ExcelGen
 			else
 			{
 				// else clear the sheet
-				sheet.Clear (XLClearOptions.ContentsAndFormats);
+				sheet.Clear (XLClearOptions.All);
 			}
 
 			sheet.Visibility = XLWorksheetVisibility.Hidden;

@@ -57,6 +57,7 @@ namespace Quanotra.ExcelGen
 		public void ReadCresusData(string cresusDataPath)
 		{
 			Console.WriteLine("Loading {0}", cresusDataPath);
+			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 			using (var cresusDataFile = new StreamReader(cresusDataPath, Encoding.GetEncoding(1252))) // HACK: Deal with Cresus special characters e.g. use windows-1252 encoding
 			{
 				this.ReadCresusDataFromStream(cresusDataFile);
@@ -254,20 +255,20 @@ namespace Quanotra.ExcelGen
 				{
 					if (i <= 2)
 					{
-						textTab.Cell (line, i).SetDataType (XLCellValues.Text);
+						textTab.Cell (line, i).SetDataType (XLDataType.Text);
 					}
 					else
 					{
-						textTab.Cell (line, i).SetDataType (XLCellValues.Number);
+						textTab.Cell (line, i).SetDataType (XLDataType.Number);
 					}
 					textTab.Cell (line, i).SetValue (element);
 					if (i <= 2)
 					{
-						textTab.Cell (line, i).SetDataType (XLCellValues.Text);
+						textTab.Cell (line, i).SetDataType (XLDataType.Text);
 					}
 					else
 					{
-						textTab.Cell (line, i).SetDataType (XLCellValues.Number);
+						textTab.Cell (line, i).SetDataType (XLDataType.Number);
 					}
 					i++;
 
@@ -292,12 +293,12 @@ namespace Quanotra.ExcelGen
 				{
 					if (i <= 1)
 					{
-						functionsDetailTab.Cell (line, i).SetDataType (XLCellValues.Text);
+						functionsDetailTab.Cell (line, i).SetDataType (XLDataType.Text);
 					}
 					functionsDetailTab.Cell (line, i).SetValue (element);
 					if (i <= 1)
 					{
-						functionsDetailTab.Cell (line, i).SetDataType (XLCellValues.Text);
+						functionsDetailTab.Cell (line, i).SetDataType (XLDataType.Text);
 					}
 					i++;
 				}
@@ -425,12 +426,12 @@ namespace Quanotra.ExcelGen
 					if (i <= 2)
 					{
 						natureTab.Cell (line, i).SetValue (value);
-						natureTab.Cell (line, i).SetDataType (XLCellValues.Text);
+						natureTab.Cell (line, i).SetDataType (XLDataType.Text);
 					}
 					else
 					{
 						natureTab.Cell (line, i).SetValue (value);
-						natureTab.Cell (line, i).SetDataType (XLCellValues.Number);
+						natureTab.Cell (line, i).SetDataType (XLDataType.Number);
 						// Built-in Excel number format 4 shows thousands separators and two
 						// decimals.
 						natureTab.Cell (line, i).Style.NumberFormat.SetNumberFormatId (4);
@@ -510,12 +511,12 @@ namespace Quanotra.ExcelGen
 					if (i <= 2)
 					{
 						natureTab.Cell (line, i).SetValue (value);
-						natureTab.Cell (line, i).SetDataType (XLCellValues.Text);
+						natureTab.Cell (line, i).SetDataType (XLDataType.Text);
 					}
 					else
 					{
 						natureTab.Cell (line, i).SetValue (value);
-						natureTab.Cell (line, i).SetDataType (XLCellValues.Number);
+						natureTab.Cell (line, i).SetDataType (XLDataType.Number);
 						natureTab.Cell (line, i).Style.NumberFormat.SetNumberFormatId (4);
 					}
 					natureTab.Cell (line, i).Style.Font.SetBold (bold);
@@ -540,12 +541,12 @@ namespace Quanotra.ExcelGen
 				{
 					if (i <= 1)
 					{
-						functionsDetailTab.Cell (line, i).SetDataType (XLCellValues.Text);
+						functionsDetailTab.Cell (line, i).SetDataType (XLDataType.Text);
 					}
 					functionsDetailTab.Cell (line, i).SetValue (element);
 					if (i <= 1)
 					{
-						functionsDetailTab.Cell (line, i).SetDataType (XLCellValues.Text);
+						functionsDetailTab.Cell (line, i).SetDataType (XLDataType.Text);
 					}
 					i++;
 				}
@@ -593,10 +594,10 @@ namespace Quanotra.ExcelGen
 				int i = 1;
 				foreach (var element in data)
 				{
-					functionsDetailTab.Cell (line, i).SetDataType (XLCellValues.Text);
+					functionsDetailTab.Cell (line, i).SetDataType (XLDataType.Text);
 					// The apostrophe prefix makes Excel keep the value as text.
 					functionsDetailTab.Cell (line, i).Value = "'" + element;
-					functionsDetailTab.Cell (line, i).SetDataType (XLCellValues.Text);
+					functionsDetailTab.Cell (line, i).SetDataType (XLDataType.Text);
 					i++;
 				}
 				line++;
@@ -620,7 +621,7 @@ namespace Quanotra.ExcelGen
 				foreach (var element in data)
 				{
 					functionsDetailTab.Cell (line, i).Value = element;
-					functionsDetailTab.Cell (line, i).SetDataType (XLCellValues.Text);
+					functionsDetailTab.Cell (line, i).SetDataType (XLDataType.Text);
 					i++;
 				}
 				line++;
