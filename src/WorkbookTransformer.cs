@@ -41,15 +41,24 @@ namespace Quanotra.ExcelGen
 			Stopwatch timer = new Stopwatch ();
 			timer.Start ();
 
-			// File.Move fails if the target exists, so the old output is deleted first.
+			try
+			{
+				workbook.SaveAs (templateFile);
+			}
+			catch
+			{
+				File.Delete (templateFile);
+				throw;
+			}
+
+			Console.WriteLine ("Written Excel workbook in {0} ms", timer.ElapsedMilliseconds);
+
+			// File.Move fails if the target exists, so the old output is deleted once the new
+			// workbook is written.
 			if (File.Exists (outputPath))
 			{
 				File.Delete (outputPath);
 			}
-
-			workbook.SaveAs (templateFile);
-
-			Console.WriteLine ("Written Excel workbook in {0} ms", timer.ElapsedMilliseconds);
 
 			File.Move (templateFile, outputPath);
 		}
