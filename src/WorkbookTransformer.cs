@@ -36,18 +36,18 @@ namespace Quanotra.ExcelGen
 		public void SaveAs(string outputPath)
 		{
 			// The workbook is saved to a temp file first, then moved into place.
-			var templateFile = Path.GetTempFileName ();
+			var tempFile = Path.GetTempFileName ();
 			Console.WriteLine ("Writing {0}", outputPath);
 			Stopwatch timer = new Stopwatch ();
 			timer.Start ();
 
 			try
 			{
-				workbook.SaveAs (templateFile);
+				workbook.SaveAs (tempFile);
 			}
 			catch
 			{
-				File.Delete (templateFile);
+				File.Delete (tempFile);
 				throw;
 			}
 
@@ -60,7 +60,7 @@ namespace Quanotra.ExcelGen
 				File.Delete (outputPath);
 			}
 
-			File.Move (templateFile, outputPath);
+			File.Move (tempFile, outputPath);
 		}
 
 		public void ReadCresusData(string cresusDataPath)
@@ -94,71 +94,71 @@ namespace Quanotra.ExcelGen
 		/// Maps each section tag to a handler and target sheet; an unknown tag aborts the whole
 		/// conversion.
 		/// </summary>
-		private void ProcessSection(StreamReader reader, string line)
+		private void ProcessSection(StreamReader reader, string tag)
 		{
-			Console.Write("Processing {0} ", line);
-			switch (line)
+			Console.Write("Processing {0} ", tag);
+			switch (tag)
 			{
 				case "NATURES":
-					this.ProcessNatures(reader, "COMPTA", line);
+					this.ProcessNatures(reader, "COMPTA", tag);
 					return;
 				case "NATURES71":
-					this.ProcessNatures(reader, "COMPTA71", line);
+					this.ProcessNatures(reader, "COMPTA71", tag);
 					return;
 				case "NATURES72":
-					this.ProcessNatures(reader, "COMPTA72", line);
+					this.ProcessNatures(reader, "COMPTA72", tag);
 					return;
 				case "NATURES73":
-					this.ProcessNatures(reader, "COMPTA73", line);
+					this.ProcessNatures(reader, "COMPTA73", tag);
 					return;
 				case "NATURES7101":
-					this.ProcessNatures(reader, "COMPTA7101", line);
+					this.ProcessNatures(reader, "COMPTA7101", tag);
 					return;
 				case "NATURES7201":
-					this.ProcessNatures(reader, "COMPTA7201", line);
+					this.ProcessNatures(reader, "COMPTA7201", tag);
 					return;
 				case "NATURES7301":
-					this.ProcessNatures(reader, "COMPTA7301", line);
+					this.ProcessNatures(reader, "COMPTA7301", tag);
 					return;
 				case "NATURESGEN":
-					this.ProcessNatures(reader, "COMPTAGEN", line);
+					this.ProcessNatures(reader, "COMPTAGEN", tag);
 					return;
 				case "TEXTS":
-					this.ProcessTexts(reader, line);
+					this.ProcessTexts(reader, tag);
 					break;
 				case "FUNCTIONS":
-					this.ProcessFonctions(reader, line);
+					this.ProcessFonctions(reader, tag);
 					return;
 				case "INFO":
-					this.ProcessInfo(reader, line);
+					this.ProcessInfo(reader, tag);
 					break;
 				case "INFOTEXTS":
-					this.ProcessInfoTexts(reader, line);
+					this.ProcessInfoTexts(reader, tag);
 					break;
 				case "SYSTEMINFO":
-					this.ProcessSystemInfo(reader, line);
+					this.ProcessSystemInfo(reader, tag);
 					break;
 				case "FUNCTIONSDETAIL":
-					this.ProcessFunctionDetails(reader, line, "_EP_FUNCTIONSDETAIL", false);
+					this.ProcessFunctionDetails(reader, tag, "_EP_FUNCTIONSDETAIL", false);
 					return;
 				case "FUNCTIONSDETAILINVEST":
-					this.ProcessFunctionDetails(reader, line, "_EP_FUNCTIONDETAILINVEST", false);
+					this.ProcessFunctionDetails(reader, tag, "_EP_FUNCTIONDETAILINVEST", false);
 					return;
 				case "NATURESDETAIL":
-					this.ProcessFunctionDetails(reader, line, "_EP_NATURESDETAIL", true);
+					this.ProcessFunctionDetails(reader, tag, "_EP_NATURESDETAIL", true);
 					return;
 				case "NATURESDETAILINVEST":
-					this.ProcessFunctionDetails(reader, line, "_EP_NATURESDETAILINVEST", true);
+					this.ProcessFunctionDetails(reader, tag, "_EP_NATURESDETAILINVEST", true);
 					return;
 				// Both group sections write to a sheet named after their own tag.
 				case "FUNCTIONSGROUP":
-					this.ProcessFunctionsGroup(reader, line);
+					this.ProcessFunctionsGroup(reader, tag);
 					return;
 				case "FUNCTIONSGROUPINVEST":
-					this.ProcessFunctionsGroup(reader, line);
+					this.ProcessFunctionsGroup(reader, tag);
 					return;
 				case "BILANDETAIL":
-					this.ProcessBilanDetails(reader, line);
+					this.ProcessBilanDetails(reader, tag);
 					return;
 				// NATURESALL uses its tag as the sheet name.
 				case "NATURESALL":
@@ -171,7 +171,7 @@ namespace Quanotra.ExcelGen
 					this.ProcessComptaTexts(reader, "COMPTATEXTS");
 					return;
 				default:
-					throw new ParserException(string.Format("Unknown tag {0}", line));
+					throw new ParserException(string.Format("Unknown tag {0}", tag));
 			}
 		}
 		private void ProcessNatures(StreamReader reader, string worksheetname, string tag)
