@@ -253,7 +253,7 @@ namespace Quanotra.ExcelGen
 		{
 			int line = 1;
 			var tagReader = new TaggedFileReader (reader, tag);
-			var textTab = workbook.GetOrCreateEmptyWorksheet (tag);
+			var comptaTab = workbook.GetOrCreateEmptyWorksheet (tag);
 
 			while (tagReader.ReadLine ())
 			{
@@ -264,20 +264,20 @@ namespace Quanotra.ExcelGen
 				{
 					if (i <= 2)
 					{
-						textTab.Cell (line, i).SetDataType (XLDataType.Text);
+						comptaTab.Cell (line, i).SetDataType (XLDataType.Text);
 					}
 					else
 					{
-						textTab.Cell (line, i).SetDataType (XLDataType.Number);
+						comptaTab.Cell (line, i).SetDataType (XLDataType.Number);
 					}
-					textTab.Cell (line, i).SetValue (element);
+					comptaTab.Cell (line, i).SetValue (element);
 					if (i <= 2)
 					{
-						textTab.Cell (line, i).SetDataType (XLDataType.Text);
+						comptaTab.Cell (line, i).SetDataType (XLDataType.Text);
 					}
 					else
 					{
-						textTab.Cell (line, i).SetDataType (XLDataType.Number);
+						comptaTab.Cell (line, i).SetDataType (XLDataType.Number);
 					}
 					i++;
 
@@ -290,7 +290,7 @@ namespace Quanotra.ExcelGen
 		{
 			int line = 1;
 			var tagReader = new TaggedFileReader(reader, tag);
-			var functionsDetailTab = workbook.GetOrCreateEmptyWorksheet (tag);
+			var groupTab = workbook.GetOrCreateEmptyWorksheet (tag);
 
 			while (tagReader.ReadLine())
 			{
@@ -302,12 +302,12 @@ namespace Quanotra.ExcelGen
 				{
 					if (i <= 1)
 					{
-						functionsDetailTab.Cell (line, i).SetDataType (XLDataType.Text);
+						groupTab.Cell (line, i).SetDataType (XLDataType.Text);
 					}
-					functionsDetailTab.Cell (line, i).SetValue (element);
+					groupTab.Cell (line, i).SetValue (element);
 					if (i <= 1)
 					{
-						functionsDetailTab.Cell (line, i).SetDataType (XLDataType.Text);
+						groupTab.Cell (line, i).SetDataType (XLDataType.Text);
 					}
 					i++;
 				}
@@ -380,7 +380,7 @@ namespace Quanotra.ExcelGen
 
 			// A missing sheet only warns; the section is still read through so parsing continues
 			// after it.
-			if (!workbook.TryGetWorksheet(exceltabname, out var natureTab))
+			if (!workbook.TryGetWorksheet(exceltabname, out var detailTab))
 			{
 				var oldColor = Console.ForegroundColor;
 				Console.ForegroundColor = ConsoleColor.Cyan;
@@ -391,9 +391,9 @@ namespace Quanotra.ExcelGen
 				while (tagReader.ReadLine ()) ;
 				return;
 			}
-			ClearAllButHeader (natureTab);
+			ClearAllButHeader (detailTab);
 
-			natureTab.Visibility = XLWorksheetVisibility.Hidden;
+			detailTab.Visibility = XLWorksheetVisibility.Hidden;
 
 			// read next line
 			while (tagReader.ReadLine ())
@@ -434,19 +434,19 @@ namespace Quanotra.ExcelGen
 					// Handle excel by inserting the data as text, to avoid losing information about leading zeros
 					if (i <= 2)
 					{
-						natureTab.Cell (line, i).SetValue (value);
-						natureTab.Cell (line, i).SetDataType (XLDataType.Text);
+						detailTab.Cell (line, i).SetValue (value);
+						detailTab.Cell (line, i).SetDataType (XLDataType.Text);
 					}
 					else
 					{
-						natureTab.Cell (line, i).SetValue (value);
-						natureTab.Cell (line, i).SetDataType (XLDataType.Number);
+						detailTab.Cell (line, i).SetValue (value);
+						detailTab.Cell (line, i).SetDataType (XLDataType.Number);
 						// Built-in Excel number format 4 shows thousands separators and two
 						// decimals.
-						natureTab.Cell (line, i).Style.NumberFormat.SetNumberFormatId (4);
+						detailTab.Cell (line, i).Style.NumberFormat.SetNumberFormatId (4);
 					}
 
-					natureTab.Cell (line, i).Style.Font.SetBold (bold);
+					detailTab.Cell (line, i).Style.Font.SetBold (bold);
 					i++;
 				}
 				line++;
@@ -464,7 +464,7 @@ namespace Quanotra.ExcelGen
 			bool first = false;
 			var tagReader = new TaggedFileReader (reader, tag);
 
-			if (!workbook.TryGetWorksheet ("_EP_BILANDETAIL", out var natureTab))
+			if (!workbook.TryGetWorksheet ("_EP_BILANDETAIL", out var bilanTab))
 			{
 				var oldColor = Console.ForegroundColor;
 				Console.ForegroundColor = ConsoleColor.Cyan;
@@ -475,9 +475,9 @@ namespace Quanotra.ExcelGen
 				while (tagReader.ReadLine ()) ;
 				return;
 			}
-			natureTab.Visibility = XLWorksheetVisibility.Hidden;
+			bilanTab.Visibility = XLWorksheetVisibility.Hidden;
 
-			this.ClearAllButHeader (natureTab);
+			this.ClearAllButHeader (bilanTab);
 
 
 			// read next line
@@ -519,16 +519,16 @@ namespace Quanotra.ExcelGen
 					// Handle excel by inserting the keyword as text, to avoid losing information about leading zeros
 					if (i <= 2)
 					{
-						natureTab.Cell (line, i).SetValue (value);
-						natureTab.Cell (line, i).SetDataType (XLDataType.Text);
+						bilanTab.Cell (line, i).SetValue (value);
+						bilanTab.Cell (line, i).SetDataType (XLDataType.Text);
 					}
 					else
 					{
-						natureTab.Cell (line, i).SetValue (value);
-						natureTab.Cell (line, i).SetDataType (XLDataType.Number);
-						natureTab.Cell (line, i).Style.NumberFormat.SetNumberFormatId (4);
+						bilanTab.Cell (line, i).SetValue (value);
+						bilanTab.Cell (line, i).SetDataType (XLDataType.Number);
+						bilanTab.Cell (line, i).Style.NumberFormat.SetNumberFormatId (4);
 					}
-					natureTab.Cell (line, i).Style.Font.SetBold (bold);
+					bilanTab.Cell (line, i).Style.Font.SetBold (bold);
 					i++;
 				}
 				line++;
@@ -541,7 +541,7 @@ namespace Quanotra.ExcelGen
 			int line = 1;
 
 			var tagReader = new TaggedFileReader(reader, tag);
-			var functionsDetailTab = workbook.GetOrCreateEmptyWorksheet ("FONCTIONS");
+			var functionsTab = workbook.GetOrCreateEmptyWorksheet ("FONCTIONS");
 			while (tagReader.ReadLine())
 			{
 				var data = tagReader.Line.SplitTabbedLine();
@@ -550,12 +550,12 @@ namespace Quanotra.ExcelGen
 				{
 					if (i <= 1)
 					{
-						functionsDetailTab.Cell (line, i).SetDataType (XLDataType.Text);
+						functionsTab.Cell (line, i).SetDataType (XLDataType.Text);
 					}
-					functionsDetailTab.Cell (line, i).SetValue (element);
+					functionsTab.Cell (line, i).SetValue (element);
 					if (i <= 1)
 					{
-						functionsDetailTab.Cell (line, i).SetDataType (XLDataType.Text);
+						functionsTab.Cell (line, i).SetDataType (XLDataType.Text);
 					}
 					i++;
 				}
@@ -570,7 +570,7 @@ namespace Quanotra.ExcelGen
 			int line = 1;
 
 			var tagReader = new TaggedFileReader(reader, tag);
-			var functionsDetailTab = workbook.GetOrCreateEmptyWorksheet ("MCHDATA");
+			var infoTab = workbook.GetOrCreateEmptyWorksheet ("MCHDATA");
 
 			while (tagReader.ReadLine ())
 			{
@@ -580,7 +580,7 @@ namespace Quanotra.ExcelGen
 
 				foreach (var element in data)
 				{
-					functionsDetailTab.Cell (line, i).Value = element;
+					infoTab.Cell (line, i).Value = element;
 					i++;
 				}
 				line++;
@@ -594,7 +594,7 @@ namespace Quanotra.ExcelGen
 			int line = 1;
 
 			var tagReader = new TaggedFileReader(reader, tag);
-			var functionsDetailTab = workbook.GetOrCreateEmptyWorksheet ("INFOTEXTS");
+			var infoTextsTab = workbook.GetOrCreateEmptyWorksheet ("INFOTEXTS");
 
 			while (tagReader.ReadLine ())
 			{
@@ -603,10 +603,10 @@ namespace Quanotra.ExcelGen
 				int i = 1;
 				foreach (var element in data)
 				{
-					functionsDetailTab.Cell (line, i).SetDataType (XLDataType.Text);
+					infoTextsTab.Cell (line, i).SetDataType (XLDataType.Text);
 					// The apostrophe prefix makes Excel keep the value as text.
-					functionsDetailTab.Cell (line, i).Value = "'" + element;
-					functionsDetailTab.Cell (line, i).SetDataType (XLDataType.Text);
+					infoTextsTab.Cell (line, i).Value = "'" + element;
+					infoTextsTab.Cell (line, i).SetDataType (XLDataType.Text);
 					i++;
 				}
 				line++;
@@ -620,7 +620,7 @@ namespace Quanotra.ExcelGen
 			int line = 1;
 
 			var tagReader = new TaggedFileReader(reader, tag);
-			var functionsDetailTab = workbook.GetOrCreateEmptyWorksheet ("SYSTEMINFO");
+			var systemInfoTab = workbook.GetOrCreateEmptyWorksheet ("SYSTEMINFO");
 
 			while (tagReader.ReadLine ())
 			{
@@ -629,8 +629,8 @@ namespace Quanotra.ExcelGen
 				int i = 1;
 				foreach (var element in data)
 				{
-					functionsDetailTab.Cell (line, i).Value = element;
-					functionsDetailTab.Cell (line, i).SetDataType (XLDataType.Text);
+					systemInfoTab.Cell (line, i).Value = element;
+					systemInfoTab.Cell (line, i).SetDataType (XLDataType.Text);
 					i++;
 				}
 				line++;
