@@ -338,8 +338,7 @@ namespace Quanotra.ExcelGen
 					}
 					else
 					{
-						string value = cell.GetString ();
-						savedValues[i, j] = value;
+						savedValues[i, j] = cell.GetString ();
 					}
 				}
 			}
@@ -503,8 +502,7 @@ namespace Quanotra.ExcelGen
 					{
 						continue;
 					}
-					var element = data[k];
-					string value = element;
+					string value = data[k];
 					if (i==1)
 					{
 						int index = value.IndexOf ('.');
