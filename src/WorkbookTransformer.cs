@@ -442,7 +442,7 @@ namespace Quanotra.ExcelGen
 						detailTab.Cell (line, i).SetDataType (XLDataType.Number);
 						// Built-in Excel number format 4 shows thousands separators and two
 						// decimals.
-						detailTab.Cell (line, i).Style.NumberFormat.SetNumberFormatId (4);
+						detailTab.Cell (line, i).Style.NumberFormat.SetNumberFormatId ((int) XLPredefinedFormat.Number.Precision2WithSeparator);
 					}
 
 					detailTab.Cell (line, i).Style.Font.SetBold (bold);
@@ -524,7 +524,7 @@ namespace Quanotra.ExcelGen
 					{
 						bilanTab.Cell (line, i).SetValue (value);
 						bilanTab.Cell (line, i).SetDataType (XLDataType.Number);
-						bilanTab.Cell (line, i).Style.NumberFormat.SetNumberFormatId (4);
+						bilanTab.Cell (line, i).Style.NumberFormat.SetNumberFormatId ((int) XLPredefinedFormat.Number.Precision2WithSeparator);
 					}
 					bilanTab.Cell (line, i).Style.Font.SetBold (bold);
 					i++;
